@@ -1,0 +1,8 @@
+using System.Collections.Generic;
+
+namespace BulletTime.TemplateSelectors
+{
+    public class TemplatesCollection : List<TypeBasedTemplate>
+    {
+    }
+}

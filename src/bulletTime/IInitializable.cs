@@ -1,0 +1,7 @@
+namespace BulletTime
+{
+	public interface IInitializable
+	{
+		void Initialize();
+	}
+}

@@ -1,0 +1,8 @@
+namespace BulletTime.Model
+{
+	public enum CaptureDeviceType : byte
+	{
+		Camera,
+		Audio
+	}
+}

@@ -1,0 +1,9 @@
+namespace BulletTime.Model
+{
+	public enum  DialogType
+	{
+		Error,
+		Confirmation,
+		Information
+	}
+}

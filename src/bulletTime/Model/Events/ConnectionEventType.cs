@@ -1,0 +1,8 @@
+namespace BulletTime.Model.Events
+{
+	public enum ConnectionEventType
+	{
+		Connected,
+		Disconnected
+	}
+}

@@ -1,0 +1,10 @@
+namespace BulletTime.Services
+{
+	public interface IDialog
+	{
+		bool AllowNavigation { get; }
+		string ViewKey { get; }
+		IDialogVm ViewModel { get; }
+		bool AllowSystemNavigation { get; }
+	}
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace BulletTime.Services
+{
+	public interface IDialogVm
+	{
+		event EventHandler<object> Closed;
+	}
+}
