@@ -151,7 +151,7 @@ namespace BulletTime.Services
                             cameraConfig.Id,
                             cameraConfig.LocalId,
                             cameraConfig.HardwareId,
-                            cameraConfig.Parameters)
+                            CloneParameters(cameraConfig.Parameters))
                         {
                             Name = _localizationService.GetString("CameraNameTemplate").Set("id", cameraConfig.Id)
                         };

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace BulletTime.Services
 {
-	class DummyLocalizationService : ILocalizationService
+	public class DummyLocalizationService : ILocalizationService
 	{
 		public LocalizationStringBuilderBase GetString(string key, Dictionary<string, object> keys = null)
 		{

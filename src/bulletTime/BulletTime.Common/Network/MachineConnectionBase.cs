@@ -113,7 +113,11 @@ namespace BulletTime.Network
 			}).ToArray())
 			{
 				var attr = field.GetCustomAttribute<NetPropertyAttribute>();
-				if (attr != null && field.FieldType == typeof(string) && attr.FixedLength != 0)
+				if (attr != null && field.FieldType == typeof(string) && attr.AsciiEncoding)
+				{
+					size += (((string)field.GetValue(obj))?.Length ?? 0) + 1;
+				}
+				else if (attr != null && field.FieldType == typeof(string) && attr.FixedLength != 0)
 				{
 					size += attr.FixedLength * 2;
 				}

@@ -14,7 +14,7 @@ namespace BulletTime.Network.DataContracts.Responses
 		protected override unsafe object Parse(byte* buffer, int bufferSize, NetStreamingFrameNotification header,
 			TServerConf serverConfiguration, object userData)
 		{
-			if (header.Type != (int)StreamingType.CameraStreamJpeg)
+			if (header.Type != (int)NetStreamType.CameraStream)
 			{
 				return null;
 			}

@@ -32,7 +32,7 @@ namespace BulletTime.Network.DataContracts.Responses
 			}
 			else if (type == typeof(ImageFormat))
 			{
-				var format = (PixelFormat) *(uint*) Buffer;
+				var format = (PixelFormat) (*(uint*) Buffer);
 				var bitsPerPixel = *(int*)(Buffer + 4 );
 				var pixelSize = *(uint*)(Buffer + 8);
 

@@ -1,0 +1,6 @@
+namespace BulletTime.Model
+{
+	public class BoolDeviceParameterDefinition : DeviceParametersDefinition
+	{
+	}
+}

@@ -1,0 +1,8 @@
+using Prism.Events;
+
+namespace BulletTime.Model.Events
+{
+	public class CurrentOperationProgressChanged : PubSubEvent<CurrentOperationProgressChangedEventArgs>
+	{
+	}
+}

@@ -1,0 +1,8 @@
+using Prism.Events;
+
+namespace BulletTime.Model.Events
+{
+	public class MachinesConfigurationChangedEvent : PubSubEvent<MachinesConfigurationChangedEventArgs>
+	{
+	}
+}

@@ -1,0 +1,6 @@
+namespace BulletTime.Model.Events
+{
+	public class MachinesConfigurationChangedEventArgs
+	{
+	}
+}
