@@ -1,0 +1,97 @@
+using System;
+using System.Net;
+using System.Runtime.InteropServices;
+using BulletTime.Memory;
+using BulletTime.Network;
+using BulletTime.Network.DataContracts;
+using BulletTime.Network.DataContracts.Responses;
+using BulletTime.Services;
+using BulletTime.Stubs;
+
+namespace BulletTime.Tests
+{
+	[NetCommand(TestConnection.HelloRequest)]
+	public struct Hello
+	{
+		public int ClientVersion;
+	}
+
+	[NetCommand(10)]
+	public struct SetExposure
+	{
+		public int CameraId;
+		public double Exposure;
+	}
+
+	/// <summary>
+	/// A caller's connection to the machine stand-in, which it starts
+	/// </summary>
+	public class TestConnection : MachineConnectionBase<ServerConfigurationBase>, IDisposable, IResponseParser<ServerConfigurationBase>
+	{
+		public const int HelloRequest = 1, FrameMessage = 2063, ErrorRequest = 20, UnansweredRequest = 21;
+
+		public readonly MachineServer Server = new MachineServer(0, HelloRequest)
+		{
+			MachineId = 2, MachinesInCluster = 3, ErrorRequest = ErrorRequest, ErrorText = "Camera is busy", UnansweredRequest = UnansweredRequest
+		};
+
+		public readonly MemoryManager MemoryManager = new MemoryManager(64);
+
+		public TestConnection() : base(new DummyLocalizationService())
+		{
+			RegisterResponseParser(HelloRequest, this);
+			RegisterResponseParser(10, new DefaultResponseParser<SetExposure, ServerConfigurationBase>());
+			RegisterResponseParser(FrameMessage, new CameraStreamResponseParser<ServerConfigurationBase>(MemoryManager));
+			Server.Start();
+			Connect(new IPEndPoint(IPAddress.Loopback, Server.Port));
+		}
+
+		protected override bool IsAsyncResponse(NetResponseHeader header)
+		{
+			return header.ResponseType >= 1000;
+		}
+
+		public override object BuildHelloRequest()
+		{
+			return new Hello { ClientVersion = 1 };
+		}
+
+		public object Parse(byte[] readBuffer, uint headerBodySize, ServerConfigurationBase serverConfiguration, object userData)
+		{
+			var instanceId = new byte[16];
+			Array.Copy(readBuffer, 4, instanceId, 0, 16);
+			return new ServerConfigurationBase
+			{
+				MachineId = BitConverter.ToInt32(readBuffer, 0),
+				InstanceId = new Guid(instanceId),
+				MachinesInCluster = BitConverter.ToInt32(readBuffer, 20)
+			};
+		}
+
+		/// <summary>
+		/// A streaming frame message: its notification, camera header and payload
+		/// </summary>
+		public static byte[] FrameMessageBody(NetStreamType type, byte[] payload)
+		{
+			var notification = new NetStreamingFrameNotification
+			{
+				Type = (int) type, StreamId = 7, DeviceId = 3, FrameNumber = 42,
+				PayloadHeaderSize = Marshal.SizeOf<NetCameraStreamHeader>(), PayloadSize = payload.Length
+			};
+			var header = new NetCameraStreamHeader { Width = 640, Height = 480 };
+			var body = new byte[Marshal.SizeOf(notification) + Marshal.SizeOf(header) + payload.Length];
+			var handle = GCHandle.Alloc(body, GCHandleType.Pinned);
+			Marshal.StructureToPtr(notification, handle.AddrOfPinnedObject(), false);
+			Marshal.StructureToPtr(header, handle.AddrOfPinnedObject() + Marshal.SizeOf(notification), false);
+			handle.Free();
+			payload.CopyTo(body, body.Length - payload.Length);
+			return body;
+		}
+
+		public void Dispose()
+		{
+			Close();
+			Server.Dispose();
+		}
+	}
+}
