@@ -17,7 +17,12 @@ namespace BulletTime.Tests
 		private class TestClusterClient : IClusterClient<ServerConfigurationBase>
 		{
 			public bool IsReady { get; set; }
-			public event EventHandler NewServerDiscovered;
+			public event EventHandler NewServerDiscovered
+			{
+				add { }
+				remove { }
+			}
+
 			public event EventHandler<object> AsyncEvent;
 			public event EventHandler<ClientStatusChangedEventArgs> StatusChanged;
 			public event EventHandler<ServerConfigurationBase> ServerConnected;

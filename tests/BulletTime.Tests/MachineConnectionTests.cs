@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using BulletTime.Example;
 using BulletTime.Network;
 using Xunit;
 

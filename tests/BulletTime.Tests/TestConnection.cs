@@ -1,71 +1,34 @@
 using System;
 using System.Net;
 using System.Runtime.InteropServices;
+using BulletTime.Example;
 using BulletTime.Memory;
 using BulletTime.Network;
 using BulletTime.Network.DataContracts;
 using BulletTime.Network.DataContracts.Responses;
-using BulletTime.Services;
 using BulletTime.Stubs;
 
 namespace BulletTime.Tests
 {
-	[NetCommand(TestConnection.HelloRequest)]
-	public struct Hello
-	{
-		public int ClientVersion;
-	}
-
-	[NetCommand(10)]
-	public struct SetExposure
-	{
-		public int CameraId;
-		public double Exposure;
-	}
-
 	/// <summary>
 	/// A caller's connection to the machine stand-in, which it starts
 	/// </summary>
-	public class TestConnection : MachineConnectionBase<ServerConfigurationBase>, IDisposable, IResponseParser<ServerConfigurationBase>
+	public class TestConnection : MachineConnection, IDisposable
 	{
-		public const int HelloRequest = 1, FrameMessage = 2063, ErrorRequest = 20, UnansweredRequest = 21;
+		public const int FrameMessage = 2063, ErrorRequest = 20, UnansweredRequest = 21;
 
-		public readonly MachineServer Server = new MachineServer(0, HelloRequest)
+		public readonly MachineServer Server = new MachineServer(0, Program.HelloRequest)
 		{
 			MachineId = 2, MachinesInCluster = 3, ErrorRequest = ErrorRequest, ErrorText = "Camera is busy", UnansweredRequest = UnansweredRequest
 		};
 
 		public readonly MemoryManager MemoryManager = new MemoryManager(64);
 
-		public TestConnection() : base(new DummyLocalizationService())
+		public TestConnection()
 		{
-			RegisterResponseParser(HelloRequest, this);
-			RegisterResponseParser(10, new DefaultResponseParser<SetExposure, ServerConfigurationBase>());
 			RegisterResponseParser(FrameMessage, new CameraStreamResponseParser<ServerConfigurationBase>(MemoryManager));
 			Server.Start();
 			Connect(new IPEndPoint(IPAddress.Loopback, Server.Port));
-		}
-
-		protected override bool IsAsyncResponse(NetResponseHeader header)
-		{
-			return header.ResponseType >= 1000;
-		}
-
-		public override object BuildHelloRequest()
-		{
-			return new Hello { ClientVersion = 1 };
-		}
-
-		public object Parse(byte[] readBuffer, uint headerBodySize, ServerConfigurationBase serverConfiguration, object userData)
-		{
-			var instanceId = new byte[16];
-			Array.Copy(readBuffer, 4, instanceId, 0, 16);
-			return new ServerConfigurationBase
-			{
-				MachineId = BitConverter.ToInt32(readBuffer, 0),
-				InstanceId = new Guid(instanceId),
-				MachinesInCluster = BitConverter.ToInt32(readBuffer, 20)
-			};
 		}
 
 		/// <summary>
