@@ -74,7 +74,7 @@ namespace BulletTime.Stubs
 					Serve(_client);
 				}
 			}
-			catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+			catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
 			{
 			}
 		}
