@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using BulletTime.Memory;
 
 namespace BulletTime.Network.DataContracts.Responses
@@ -36,11 +37,7 @@ namespace BulletTime.Network.DataContracts.Responses
 			{
 				blocks[i] = _memoryManager.Allocate();
 				blocks[i].Length = Math.Min(size, _memoryManager.BlockSize);
-				fixed (byte* data = blocks[i].Data)
-				{
-					Buffer.MemoryCopy(buffer, data, blocks[i].Length, blocks[i].Length);
-				}
-
+				Marshal.Copy((IntPtr) buffer, blocks[i].Data, 0, blocks[i].Length);
 				buffer += blocks[i].Length;
 				size -= blocks[i].Length;
 			}
