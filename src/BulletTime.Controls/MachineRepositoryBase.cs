@@ -119,7 +119,7 @@ namespace BulletTime.Services
                     camera.Position = cameraConfig.Position;
                     camera.Rotation = cameraConfig.Rotation;
 
-                    camera.Lens = camera.Lens;
+                    camera.Lens = cameraConfig.Lens;
                 }
             }
         }
@@ -164,7 +164,7 @@ namespace BulletTime.Services
                     camera.Position = cameraConfig.Position;
                     camera.Rotation = cameraConfig.Rotation;
 
-                    camera.Lens = camera.Lens;
+                    camera.Lens = cameraConfig.Lens;
                 }
             }
 

@@ -26,11 +26,12 @@ namespace BulletTime.Tests
 		[Fact]
 		public async Task SavesOnlyEditedValuesThatDifferFromTheRemote()
 		{
-			_session.AddCamera(1, 1, Definition(25, 50), Value(FpsId, 25.0), Value(ResolutionId, new ImageResolution(640, 480)), Value(GainId, 10L));
-			_session.AddCamera(2, 2, Definition(25, 50), Value(FpsId, 25.0), Value(GainId, 10L));
+			_session.AddCamera(1, 1, Definition(25, 50), Value(FpsId, 25.0), Value(ResolutionId, new ImageResolution(640, 480)), Value(GainId, 10L)).Lens = "35mm";
+			_session.AddCamera(2, 2, Definition(25, 50), Value(FpsId, 25.0), Value(GainId, 10L)).Lens = "85mm";
 			await _repository.Initialize(_session);
 			await _repository.LoadConfiguration(_session);
 			Assert.Equal(new[] { 1, 2 }, _repository.Machines.Select(x => x.Id));
+			Assert.Equal(new[] { "35mm", "85mm" }, new[] { _repository.GetCamera(1).Lens, _repository.GetCamera(2).Lens });
 			Assert.Equal(10L, _repository.GetCamera(2).Parameters.GetValue(GainId));
 
 			// The remote moved on: its fps already is what the edit sets, and its resolution is not edited
@@ -58,7 +59,7 @@ namespace BulletTime.Tests
 		public async Task SynchronizeSendsTheCommonFpsAndDefaultResolution()
 		{
 			_session.AddCamera(1, 1, Definition(25, 50));
-			_session.AddCamera(1, 2, Definition(50, 100));
+			_session.AddCamera(1, 2, Definition(50, 100)).Lens = "50mm";
 			var configurationChanged = false;
 			_eventAggregator.GetEvent<MachinesConfigurationChangedEvent>().Subscribe(x => configurationChanged = true, ThreadOption.UIThread);
 			await _repository.Initialize(_session);
@@ -73,6 +74,7 @@ namespace BulletTime.Tests
 			}
 
 			Assert.True(configurationChanged);
+			Assert.Equal("50mm", _repository.Machines[0].Cameras[1].Lens);
 		}
 
 		[Fact]
