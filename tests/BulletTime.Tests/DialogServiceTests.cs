@@ -88,6 +88,18 @@ namespace BulletTime.Tests
 				Assert.Equal(new object[] { "English", 800, "Rig" }, new object[] { culture, width, title });
 				Assert.False(reader.TryReadSetting("Width", out string _));
 				Assert.False(reader.TryReadSetting("Height", out int _));
+
+				// New services that write before they read keep what was saved before
+				using (new ConfigurationService().WriteGroup().Write("Width", 640))
+				{
+				}
+
+				new ConfigurationService().WriteSetting("CurrentCulture", "French");
+				var rereader = new ConfigurationService();
+				Assert.True(rereader.TryReadSetting("CurrentCulture", out culture));
+				Assert.True(rereader.TryReadSetting("Width", out width));
+				Assert.True(rereader.TryReadSetting("Title", out title));
+				Assert.Equal(new object[] { "French", 640, "Rig" }, new object[] { culture, width, title });
 			}
 			finally
 			{

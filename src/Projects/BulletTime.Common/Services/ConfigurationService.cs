@@ -61,12 +61,18 @@ namespace BulletTime.Services
 
         public GroupSettingsWriter WriteGroup()
         {
+            lock (_settings)
+            {
+                LoadConfigurationFile();
+            }
+
             return new GroupSettingsWriter(this);
         }
         public void WriteSetting(string key, object value)
         {
             lock (_settings)
             {
+                LoadConfigurationFile();
                 _settings[key] = value;
                 StoreConfigurationFile();
             }
