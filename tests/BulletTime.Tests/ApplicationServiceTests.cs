@@ -100,6 +100,18 @@ namespace BulletTime.Tests
 		}
 
 		[Fact]
+		public void InitializesWithAClientReadyBeforeTheService()
+		{
+			var client = new TestClusterClient { IsReady = true };
+			using (var service = new TestApplicationService(_eventAggregator, client))
+			{
+				service.Initialize();
+				Assert.True(NextConnectionStatus().IsConnected);
+				Assert.True(service.Initialized);
+			}
+		}
+
+		[Fact]
 		public void FailedInitializationPublishesNotConnected()
 		{
 			_service.InitializeError = new InvalidOperationException("No cluster");

@@ -33,6 +33,7 @@ namespace BulletTime.Services
             client.StatusChanged += ClientOnStatusChanged;
             client.ServerConnected += ClientOnServerConnected;
             client.ServerDisconnected += ClientOnServerDisconnected;
+            _clusterReady = client.IsReady;
         }
 
         private void ClientOnAsyncEvent(object sender, object e)
