@@ -71,7 +71,14 @@ namespace BulletTime.Stubs
 				while (true)
 				{
 					_client = _listener.AcceptSocket();
-					Serve(_client);
+					try
+					{
+						Serve(_client);
+					}
+					catch (SocketException)
+					{
+						// This client's connection failed: accept the next one
+					}
 				}
 			}
 			catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)

@@ -64,6 +64,16 @@ namespace BulletTime.Tests
 		}
 
 		[Fact]
+		public async Task NullFixedLengthTextAndArrayKeepTheirPlaces()
+		{
+			var reply = (UnknownMessage) await _connection.SendCommand(new SetCameraName { CameraId = 4, Raw = new byte[] { 9, 8 } }, null);
+
+			// Empty ASCII name, three empty unicode characters, empty note, no lenses
+			var expected = BitConverter.GetBytes(4).Concat(new byte[1 + 6 + 2 + 4]).Concat(new byte[] { 9, 8 });
+			Assert.Equal(expected, reply.Body);
+		}
+
+		[Fact]
 		public async Task ErrorReplyFailsTheCommandWithItsText()
 		{
 			var error = await Assert.ThrowsAsync<OperationCanceledException>(() => _connection.SendCommand(new FailingCommand(), null));

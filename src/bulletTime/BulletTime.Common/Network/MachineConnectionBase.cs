@@ -98,7 +98,7 @@ namespace BulletTime.Network
 
 			if (obj == null)
 			{
-				return 0;
+				return expectedType?.IsArray == true ? sizeof(int) : 0;
 			}
 
 			foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public).OrderBy(x =>
@@ -157,16 +157,16 @@ namespace BulletTime.Network
 				else if (attr != null && attr.FixedLength != 0)
 				{
 					// Writes unicode fixed length text
+					Interop.ZeroMemory(offset, 2 * attr.FixedLength);
 					if (val != null)
 					{
-						Interop.ZeroMemory(offset, 2 * attr.FixedLength);
 						fixed (byte* buf = Encoding.Unicode.GetBytes(str))
 						{
 							Interop.memcpy((IntPtr)(offset), (IntPtr)(buf), 2 * Math.Min(str.Length, attr.FixedLength));
 						}
-
-						offset += 2 * attr.FixedLength;
 					}
+
+					offset += 2 * attr.FixedLength;
 				}
 				else
 				{
