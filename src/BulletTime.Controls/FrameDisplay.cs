@@ -26,6 +26,7 @@ namespace BulletTime.Controls
 		public FrameDisplay()
 		{
 			Unloaded += OnUnloaded;
+			Loaded += OnLoaded;
 		}
 
 		protected override void OnInitialized(EventArgs e)
@@ -54,7 +55,21 @@ namespace BulletTime.Controls
 				Monitor.PulseAll(_sync);
 			}
 			Reset();
-			Stream = null;
+			StreamChanged(this, new DependencyPropertyChangedEventArgs(StreamProperty, Stream, null));
+		}
+
+		private void OnLoaded(object sender, RoutedEventArgs routedEventArgs)
+		{
+			lock (_sync)
+			{
+				_stopDecodeThread = false;
+				if (_decodeThread == null)
+				{
+					_decodeThread = new Thread(DecodeProc) { IsBackground = true };
+					_decodeThread.Start();
+				}
+			}
+			StreamChanged(this, new DependencyPropertyChangedEventArgs(StreamProperty, null, Stream));
 		}
 
 		private WriteableBitmap _bitmap;
@@ -80,6 +95,7 @@ namespace BulletTime.Controls
 								_pendingFrame.Accumulator.Release();
 								_pendingFrame = null;
 							}
+							_decodeThread = null;
 							return;
 						}
 						if (_pendingFrame != null)
@@ -181,7 +197,7 @@ namespace BulletTime.Controls
 		}
 		private unsafe void LoadRaw(VideoStreamFrame frame, PixelFormat format, byte[] decodeFrameBuffer)
 		{
-			if (_bitmap == null || _bitmap.PixelWidth != frame.Width || _bitmap.PixelHeight != frame.Height)
+			if (_bitmap == null || _bitmap.PixelWidth != frame.Width || _bitmap.PixelHeight != frame.Height || _bitmap.Format != format)
 			{
 				_bitmap = new WriteableBitmap(frame.Width, frame.Height, 96, 96, format, null);
 			}
@@ -227,20 +243,24 @@ namespace BulletTime.Controls
 			int x1 = (int)Math.Min(wb.PixelWidth - 1, relativeLocation.X + averagingWindow);
 			int y0 = (int)Math.Max(0, relativeLocation.Y - averagingWindow);
 			int y1 = (int)Math.Min(wb.PixelHeight - 1, relativeLocation.Y + averagingWindow);
-			var pixels = new int[(x1 - x0 + 1) * (y1 - y0 + 1)];
-			wb.CopyPixels(new Int32Rect(x0, y0, x1 - x0 + 1, y1 - y0 + 1), pixels, (x1 - x0 + 1) * 4, 0);
+			// Bgr32, Bgr24 and Rgb24 pixels, blue first but in Rgb24
+			var pixelSize = wb.Format.BitsPerPixel / 8;
+			var blue = wb.Format == PixelFormats.Rgb24 ? 2 : 0;
+			var pixels = new byte[(x1 - x0 + 1) * (y1 - y0 + 1) * pixelSize];
+			wb.CopyPixels(new Int32Rect(x0, y0, x1 - x0 + 1, y1 - y0 + 1), pixels, (x1 - x0 + 1) * pixelSize, 0);
 			int r = 0;
 			int g = 0;
 			int b = 0;
-			for (int i = 0; i < pixels.Length; i++)
+			for (int i = 0; i < pixels.Length; i += pixelSize)
 			{
 				{ 
-					r += (pixels[i] >> 16)&0xff;
-					g += (pixels[i] >> 8) & 0xff;
-					b += (pixels[i] ) & 0xff;
+					r += pixels[i + 2 - blue];
+					g += pixels[i + 1];
+					b += pixels[i + blue];
 				}
 			}
-			return Color.FromRgb((byte) (r/pixels.Length), (byte) (g/pixels.Length), (byte) (b/pixels.Length));
+			var count = pixels.Length / pixelSize;
+			return Color.FromRgb((byte) (r/count), (byte) (g/count), (byte) (b/count));
 		}
 
 		private void Reset()

@@ -236,6 +236,11 @@ namespace BulletTime.Services
                             map[fps] = count + 1;
                         }
                     }
+                    else
+                    {
+                        // Its frame rate can't be set, so it has no say in the common one
+                        totalNumberOfCameras--;
+                    }
                 }
 
                 var bestFps = map.Where(x => x.Value == totalNumberOfCameras).OrderBy(x => x.Key).ToArray();
