@@ -34,6 +34,11 @@ namespace BulletTime.Stubs
 		/// </summary>
 		public int UnansweredRequest { get; set; } = -1;
 
+		/// <summary>
+		/// Request code answered with half its body, after which the connection is closed
+		/// </summary>
+		public int HalfAnsweredRequest { get; set; } = -1;
+
 		public int Port => ((IPEndPoint) _listener.LocalEndpoint).Port;
 
 		/// <param name="port">Loopback port to listen on, 0 for any free one</param>
@@ -51,11 +56,11 @@ namespace BulletTime.Stubs
 		}
 
 		/// <summary>
-		/// Sends an unsolicited message to the connected client, with a wrong header CRC where asked
+		/// Sends an unsolicited message to the connected client, with a wrong header CRC and a result where asked
 		/// </summary>
-		public void SendMessage(int type, byte[] body, bool wrongCrc = false)
+		public void SendMessage(int type, byte[] body, bool wrongCrc = false, int result = 0)
 		{
-			Send(type, body, 0, null, wrongCrc);
+			Send(type, body, result, null, wrongCrc);
 		}
 
 		public void Dispose()
@@ -118,6 +123,12 @@ namespace BulletTime.Stubs
 				{
 					Send(request, body, 1, ErrorText, false);
 				}
+				else if (request == HalfAnsweredRequest)
+				{
+					Send(request, body, 0, null, false, body.Length / 2);
+					client.Close();
+					return;
+				}
 				else if (request != UnansweredRequest)
 				{
 					Send(request, body, 0, null, false);
@@ -142,7 +153,7 @@ namespace BulletTime.Stubs
 			return buffer;
 		}
 
-		private void Send(int type, byte[] body, int result, string errorText, bool wrongCrc)
+		private void Send(int type, byte[] body, int result, string errorText, bool wrongCrc, int leftOut = 0)
 		{
 			var text = Encoding.UTF8.GetBytes(errorText ?? string.Empty);
 			var message = new MemoryStream();
@@ -158,7 +169,7 @@ namespace BulletTime.Stubs
 
 			lock (_sendSync)
 			{
-				_client.Send(message.ToArray());
+				_client.Send(message.ToArray(), (int) message.Length - leftOut, SocketFlags.None);
 			}
 		}
 	}

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using BulletTime.Model;
+using BulletTime.Network;
 using BulletTime.Network.DataContracts.Responses;
 using Xunit;
 
@@ -144,6 +145,17 @@ namespace BulletTime.Tests
 			Assert.Equal(0, parameters.FrameRate);
 			Assert.Null(parameters.ImageFormat);
 			Assert.Equal(2, parameters.Values.Count);
+		}
+
+		[Fact]
+		public unsafe void ReadsZeroTerminatedUtf8Text()
+		{
+			fixed (byte* bytes = Encoding.UTF8.GetBytes("Kamera Süd\0x"))
+			{
+				var p = bytes;
+				Assert.Equal("Kamera Süd", SerializationUtils.ReadStringUtf8(ref p));
+				Assert.Equal((byte) 'x', *p);
+			}
 		}
 	}
 }

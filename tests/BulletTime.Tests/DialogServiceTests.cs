@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using BulletTime.Model;
@@ -76,6 +77,12 @@ namespace BulletTime.Tests
 			try
 			{
 				var writer = new ConfigurationService();
+				using (writer.WriteGroup().Write("Width", 800))
+				{
+					// With no file yet, a read before the group is stored keeps its writes
+					Assert.True(writer.TryReadSetting("Width", out int _));
+				}
+
 				writer.WriteSetting("CurrentCulture", "English");
 				using (writer.WriteGroup().Write("Width", 800).Write("Title", "Rig"))
 				{
@@ -154,10 +161,40 @@ namespace BulletTime.Tests
 		}
 
 		[Fact]
+		public async Task ConditionalVariableHearsANotifierThatTakesTheLockAsTheWaiterLetsItGo()
+		{
+			var asyncLock = new AsyncLock();
+			var condition = new AsyncConditionalVariable();
+			var ready = false;
+
+			async Task Notify()
+			{
+				using (await asyncLock.Lock())
+				{
+					ready = true;
+					condition.NotifyAll();
+				}
+			}
+
+			var waiter = Task.Run(async () =>
+			{
+				using (await asyncLock.Lock())
+				{
+					// Queued behind the waiter, the notifier runs as soon as the waiter lets the lock go
+					var notifier = Notify();
+					await condition.Wait(asyncLock, () => ready);
+					await notifier;
+				}
+			});
+			Assert.Same(waiter, await Task.WhenAny(waiter, Task.Delay(5000)));
+		}
+
+		[Fact]
 		public void SelectionItemsAreEqualByData()
 		{
 			Assert.Equal(new SelectionItemVm<int>(25, "25 fps"), new SelectionItemVm<int>(25, "Twenty-five"));
 			Assert.NotEqual(new SelectionItemVm<int>(25, "25 fps"), new SelectionItemVm<int>(50, "25 fps"));
+			Assert.Contains(new SelectionItemVm<string>(null, "None"), new HashSet<SelectionItemVm<string>> { new SelectionItemVm<string>(null, "Off") });
 		}
 	}
 }

@@ -96,6 +96,14 @@ namespace BulletTime.Tests
 		}
 
 		[Fact]
+		public async Task ConnectionClosedWithinAReplyFailsTheCommand()
+		{
+			_connection.Server.HalfAnsweredRequest = 10;
+
+			await Assert.ThrowsAsync<OperationCanceledException>(() => _connection.SendCommand(new SetExposure { CameraId = 4 }, null));
+		}
+
+		[Fact]
 		public async Task WrongResponseCrcDisconnects()
 		{
 			var disconnected = new TaskCompletionSource<bool>();
@@ -111,7 +119,10 @@ namespace BulletTime.Tests
 		{
 			var received = new TaskCompletionSource<AsyncMessageEventArgs>();
 			_connection.AsyncMessage += (sender, args) => received.TrySetResult(args);
+			_connection.Disconnected += (sender, args) => received.TrySetCanceled();
 
+			// An error reply that no command waits for is passed over
+			_connection.Server.SendMessage(TestConnection.ErrorRequest, new byte[4], result: 1);
 			_connection.Server.SendMessage(1000, new byte[] { 1, 2, 3 });
 
 			var message = await received.Task;

@@ -139,6 +139,7 @@ namespace BulletTime.Services
 				return false;
 			}
 
+			LoadInternalStrings(_defaultCulture);
 			LoadInternalStrings(culture);
 
 			if (_currentCulture != _defaultCulture && _currentCulture != null)
@@ -223,7 +224,12 @@ namespace BulletTime.Services
 
 		public LocalizationStringBuilderBase GetString(string key, Dictionary<string, object> keys = null)
 		{
-			return new LocalizationStringBuilder(GetLocalizedStringTemplate(key), false, CultureInfo.CurrentCulture);
+			var builder = new LocalizationStringBuilder(GetLocalizedStringTemplate(key), false, CultureInfo.CurrentCulture);
+			foreach (var entry in keys ?? new Dictionary<string, object>())
+			{
+				builder.Set(entry.Key, entry.Value);
+			}
+			return builder;
 		}
 	}
 }

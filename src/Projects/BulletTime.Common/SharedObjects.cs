@@ -88,7 +88,6 @@ namespace BulletTime
             var scopeConatiner = asyncLock.CurrentScope;
             while (!condition())
             {
-                scopeConatiner.Dispose();
                 var signal = new TaskCompletionSource<object>();
 
                 lock (_signals)
@@ -96,6 +95,7 @@ namespace BulletTime
                     _signals.Add(signal);
                 }
 
+                scopeConatiner.Dispose();
                 await signal.Task;
                 scopeConatiner.DisposableItem = await asyncLock.Lock();
             }

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BulletTime.Model.Events;
 using BulletTime.Network;
+using NLog;
 using Prism.Events;
 
 namespace BulletTime.Services
@@ -11,6 +12,8 @@ namespace BulletTime.Services
     public class ApplicationServiceBase<TServerConfig>
         : IInitializable, IDisposable where TServerConfig: ServerConfigurationBase
     {
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
+
         private readonly IEventAggregator _eventAggregator;
         private readonly IClusterClient<TServerConfig> _client;
         private readonly Thread _statusTrackingThread;
@@ -131,8 +134,9 @@ namespace BulletTime.Services
                 {
                     actionTask.Wait();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Logger.Error(ex, "Failed to process the cluster's status change");
                 }
             }
         }
@@ -217,6 +221,11 @@ namespace BulletTime.Services
                 _stopThreads = true;
                 Monitor.PulseAll(_sync);
             }
+
+            _client.StatusChanged -= ClientOnStatusChanged;
+            _client.ServerConnected -= ClientOnServerConnected;
+            _client.ServerDisconnected -= ClientOnServerDisconnected;
+            _client.AsyncEvent -= ClientOnAsyncEvent;
         }
     }
 }

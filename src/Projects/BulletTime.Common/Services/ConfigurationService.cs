@@ -85,6 +85,7 @@ namespace BulletTime.Services
                 return;
 
             _settings.Clear();
+            _isLoaded = true;
 
 
             if (!File.Exists("user.settings"))
@@ -107,8 +108,6 @@ namespace BulletTime.Services
                 {
                     throw new Exception($"Unsupported configuration file format: {o?.GetType().ToString() ?? "<null>"}");
                 }
-
-                _isLoaded = true;
             }
             catch (Exception ex)
             {

@@ -26,7 +26,7 @@ namespace BulletTime.ViewModels
 
         public override int GetHashCode()
         {
-            return Data.GetHashCode();
+            return Data?.GetHashCode() ?? 0;
         }
     }
 }

@@ -469,7 +469,7 @@ namespace BulletTime.Network
 						var requestTask = _waitForResponseTask;
 						_waitForResponseTask = null;
 
-						requestTask.TrySetException(new OperationCanceledException(
+						requestTask?.TrySetException(new OperationCanceledException(
 							$"{errorMessageText} ({respHeader.Result})"));
 
 						if (!Read((int) respHeader.BodySize))
@@ -481,7 +481,11 @@ namespace BulletTime.Network
 						continue;
 					}
 
-					Read((int) respHeader.BodySize);
+					if (!Read((int) respHeader.BodySize))
+					{
+						Logger.Trace($"Connection to machine {machineId} disconnected by remote host");
+						break;
+					}
 
 					object result;
 

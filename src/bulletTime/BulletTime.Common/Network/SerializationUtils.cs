@@ -95,7 +95,7 @@ namespace BulletTime.Network
 
 			bytes++;
 
-			return Encoding.ASCII.GetString(p, size);
+			return Encoding.UTF8.GetString(p, size);
 		}
 
 		public static unsafe T Read<T>(ref byte* buffer) where T : struct
