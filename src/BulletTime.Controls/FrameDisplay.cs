@@ -243,7 +243,7 @@ namespace BulletTime.Controls
 			int x1 = (int)Math.Min(wb.PixelWidth - 1, relativeLocation.X + averagingWindow);
 			int y0 = (int)Math.Max(0, relativeLocation.Y - averagingWindow);
 			int y1 = (int)Math.Min(wb.PixelHeight - 1, relativeLocation.Y + averagingWindow);
-			// Bgr32, Bgr24 and Rgb24 pixels, blue first but in Rgb24
+			// Bgr32 and Bgr24 pixels start with blue, Rgb24 pixels with red
 			var pixelSize = wb.Format.BitsPerPixel / 8;
 			var blue = wb.Format == PixelFormats.Rgb24 ? 2 : 0;
 			var pixels = new byte[(x1 - x0 + 1) * (y1 - y0 + 1) * pixelSize];
