@@ -85,7 +85,7 @@ namespace BulletTime
 
         public async Task Wait(AsyncLock asyncLock, Func<bool> condition)
         {
-            var scopeConatiner = asyncLock.CurrentScope;
+            var scopeContainer = asyncLock.CurrentScope;
             while (!condition())
             {
                 var signal = new TaskCompletionSource<object>();
@@ -95,9 +95,9 @@ namespace BulletTime
                     _signals.Add(signal);
                 }
 
-                scopeConatiner.Dispose();
+                scopeContainer.Dispose();
                 await signal.Task;
-                scopeConatiner.DisposableItem = await asyncLock.Lock();
+                scopeContainer.DisposableItem = await asyncLock.Lock();
             }
         }
 

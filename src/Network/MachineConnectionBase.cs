@@ -430,7 +430,7 @@ namespace BulletTime.Network
 		private unsafe void ReadMessagesWorkingProc()
 		{
 			var hasObjectDisposedException = false;
-			string disconnectreason = "Machine was disconnected";
+			string disconnectReason = "Machine was disconnected";
 			var machineId = Configuration?.MachineId ?? -1;
 
 			while (true)
@@ -447,7 +447,7 @@ namespace BulletTime.Network
 					var calculatedCrc = Crc.Crc32(0, _readBuffer, 0, sizeof(NetResponseHeader) - 4);
 					if (respHeader.Crc != calculatedCrc)
 					{
-						disconnectreason = $"Invalid message header received from machine {machineId}";
+						disconnectReason = $"Invalid message header received from machine {machineId}";
 						Logger.Trace($"Invalid message header received from machine {machineId}");
 						break;
 					}
@@ -461,7 +461,7 @@ namespace BulletTime.Network
 							break;
 						}
 
-						errorMessageText = Encoding.UTF8.GetString(_readBuffer, 0, (int)respHeader.ErrorTextLength);
+						errorMessageText = Encoding.UTF8.GetString(_readBuffer, 0, respHeader.ErrorTextLength);
 					}
 
 					if (respHeader.Result != 0 && !IsAsyncResponse(respHeader))
@@ -522,7 +522,7 @@ namespace BulletTime.Network
 				}
 				catch (SocketException e)
 				{
-					disconnectreason = e.Message;
+					disconnectReason = e.Message;
 					break;
 				}
 				catch (ObjectDisposedException)
@@ -540,14 +540,14 @@ namespace BulletTime.Network
 				}
 			}
 
-			if (disconnectreason != null)
+			if (disconnectReason != null)
 			{
-				Logger.Trace($"Connection to machine {machineId} was closed because: {disconnectreason}");
+				Logger.Trace($"Connection to machine {machineId} was closed because: {disconnectReason}");
 			}
 
 			if (_waitForResponseTask != null && !_waitForResponseTask.Task.IsCompleted)
 			{
-				_waitForResponseTask.TrySetException(new OperationCanceledException(disconnectreason));
+				_waitForResponseTask.TrySetException(new OperationCanceledException(disconnectReason));
 			}
 
 			if (!hasObjectDisposedException)

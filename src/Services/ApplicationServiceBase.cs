@@ -31,7 +31,7 @@ namespace BulletTime.Services
             _eventAggregator = eventAggregator;
             _client = client;
 
-            _statusTrackingThread = new Thread(StatusTackingThreadProc) {IsBackground = true};
+            _statusTrackingThread = new Thread(StatusTrackingThreadProc) {IsBackground = true};
 
             client.StatusChanged += ClientOnStatusChanged;
             client.ServerConnected += ClientOnServerConnected;
@@ -67,7 +67,7 @@ namespace BulletTime.Services
             }
         }
 
-        private void StatusTackingThreadProc()
+        private void StatusTrackingThreadProc()
         {
             List<object> asyncEventsCopy = new List<object>();
 
