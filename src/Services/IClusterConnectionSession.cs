@@ -12,7 +12,7 @@ namespace BulletTime.Services
 		Task<TMachine> GetConfiguration(TMachine machine);
 		Task<ICaptureDevice[]> ChangeCameraParameters(int machineId, ChangedDeviceParameters[] parameters);
 		Task StopPreview(long streamId);
-		Task StartPreview(ICaptureDevice getDevice, long streamId, StreamParameters streamInfoValue);
+		Task StartPreview(ICaptureDevice device, long streamId, StreamParameters parameters);
 		Task<long[]> GetStreams();
 	}
 }

@@ -45,12 +45,12 @@ namespace BulletTime.Services
 
 	            if (!HardChange && _wellKnownParams.Count > 0)
 	            {
-	                foreach (var param in machineManager._repository.Machines.SelectMany(x => x.Cameras))
+	                foreach (var clusterCamera in machineManager._repository.Machines.SelectMany(x => x.Cameras))
 	                {
 	                    foreach (var wellKnownParam in _wellKnownParams)
 	                    {
-	                        var definition = param.Parameters.Definition.FindByType(wellKnownParam.Key);
-	                        if (definition != null && (definition.Flags & 1) != 0)
+	                        var definition = clusterCamera.Parameters.Definition.FindByType(wellKnownParam.Key);
+	                        if (definition != null && definition.IsHard)
 	                        {
 	                            HardChange = true;
 	                            break;
@@ -89,9 +89,9 @@ namespace BulletTime.Services
 	            object fps;
 	            if (_wellKnownParams.TryGetValue(DeviceParameterType.Fps, out fps))
 	            {
-	                foreach (var camera1 in editContext.Machines.SelectMany(x => x.Cameras))
+	                foreach (var editedCamera in editContext.Machines.SelectMany(x => x.Cameras))
 	                {
-	                    camera1.Parameters.FrameRate = (double) fps;
+	                    editedCamera.Parameters.FrameRate = (double) fps;
 	                }
 	            }
 
@@ -106,22 +106,22 @@ namespace BulletTime.Services
 	        private Camera UpdateParameters(Camera camera, IMachinesStateEditContext<TMachine, TMachineStatus> editContext)
 	        {
 	            Camera result = null;
-	            foreach (var camera1 in editContext.Machines.SelectMany(x => x.Cameras).Where(x => x.HardwareId == camera.HardwareId))
+	            foreach (var editedCamera in editContext.Machines.SelectMany(x => x.Cameras).Where(x => x.HardwareId == camera.HardwareId))
 	            {
-	                if (camera1.Id == camera.Id)
+	                if (editedCamera.Id == camera.Id)
 	                {
-	                    result = camera1;
+	                    result = editedCamera;
 	                }
 	                foreach (var wellKnownParam in _wellKnownParams)
 	                {
-	                    camera1.Parameters.SetValue(wellKnownParam.Key, wellKnownParam.Value);
+	                    editedCamera.Parameters.SetValue(wellKnownParam.Key, wellKnownParam.Value);
 	                }
 
-	                if (camera.Parameters.Definition.Equals(camera1.Parameters.Definition))
+	                if (camera.Parameters.Definition.Equals(editedCamera.Parameters.Definition))
 	                {
 	                    foreach (var param in _customParams)
 	                    {
-	                        camera1.Parameters.SetValue(param.Key, param.Value);
+	                        editedCamera.Parameters.SetValue(param.Key, param.Value);
 	                    }
 	                }
 	            }
@@ -199,26 +199,26 @@ namespace BulletTime.Services
 		private async Task<T> Update<T>(T referenceObject, Func<IMachinesStateEditContext<TMachine, TMachineStatus>, T> update)
 		{
 		    UpdateTask previousUpdate;
-            UpdateTask cur;
+            UpdateTask currentUpdate;
             lock (_updates)
 			{
 				_updates.TryGetValue(referenceObject, out previousUpdate);
                 if (previousUpdate != null)
                 {
-                    cur = new UpdateTask(previousUpdate.EditContext);
+                    currentUpdate = new UpdateTask(previousUpdate.EditContext);
                 }
                 else
                 {
-                    cur = new UpdateTask(_repository.EditConfiguration());
+                    currentUpdate = new UpdateTask(_repository.EditConfiguration());
                 }
-                _updates[referenceObject] = cur;
-                cur.ReferenceObject = update.Invoke(cur.EditContext);
+                _updates[referenceObject] = currentUpdate;
+                currentUpdate.ReferenceObject = update.Invoke(currentUpdate.EditContext);
 			}
 
 			_updateParametersTimer.Change(GetParameterUpdateTimeout(), Timeout.Infinite);
 
 		    previousUpdate?.Tcs.TrySetResult(null);
-		    return (T)await cur.Tcs.Task;
+		    return (T)await currentUpdate.Tcs.Task;
 		}
 
 	    public UpdateParametersBatch UpdateParameters(Camera camera, Dictionary<int, object> values)

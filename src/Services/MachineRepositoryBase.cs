@@ -292,11 +292,11 @@ namespace BulletTime.Services
 
             if (parameters.GetValue(DeviceParameterType.PixelFormat) == null)
             {
-                var resolutions = parameters.Definition.FindByType(DeviceParameterType.PixelFormat) as SetDeviceParameterDefinition;
+                var formats = parameters.Definition.FindByType(DeviceParameterType.PixelFormat) as SetDeviceParameterDefinition;
 
-                if (resolutions != null && resolutions.Values.Count > 0)
+                if (formats != null && formats.Values.Count > 0)
                 {
-                    var minValue = resolutions.Values.OfType<ImageFormat>().OrderBy(x => x.ComponentBitDepth).First();
+                    var minValue = formats.Values.OfType<ImageFormat>().OrderBy(x => x.ComponentBitDepth).First();
 
                     parameters.ImageFormat = minValue;
                 }
@@ -314,9 +314,9 @@ namespace BulletTime.Services
                     && set.ValueType == typeof(long) 
                     && set.Values.Count > 0)
                 {
-                    var minResolution = set.Values.OfType<long>().OrderBy(x => x).First();
+                    var minValue = set.Values.OfType<long>().OrderBy(x => x).First();
 
-                    parameters.SetValue(set.Id, minResolution);
+                    parameters.SetValue(set.Id, minValue);
                 }
             }
 
@@ -350,7 +350,7 @@ namespace BulletTime.Services
                 var machine = actualState[i];
 
                 var actualDevices =  selector(machine);
-                var orignalDevices = selector(originalState[i]);
+                var originalDevices = selector(originalState[i]);
                 var remoteDevices = remoteState != null ? selector(remoteState[i]) : null;
 
                 changeCollection.Clear();
@@ -361,7 +361,7 @@ namespace BulletTime.Services
 
                     if (!forceChanges)
                     {
-                        difference = ObjectsDifference.Build(actualDevices[j], orignalDevices[j]);
+                        difference = ObjectsDifference.Build(actualDevices[j], originalDevices[j]);
                     }
                     else
                     {
