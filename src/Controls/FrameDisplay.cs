@@ -188,9 +188,7 @@ namespace BulletTime.Controls
 				{
 					Dispatcher.Invoke(() =>
 						{
-							ImageSource src = null;
 							Source = null;
-							return src;
 						});
 				}
 			}

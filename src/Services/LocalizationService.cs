@@ -184,9 +184,8 @@ namespace BulletTime.Services
 
 		private static void UpdateBindingSources(DependencyObject dependencyObject)
 		{
-			foreach (var d in EnumerateVisualDescendents(dependencyObject))
+			foreach (var guiElement in EnumerateVisualDescendents(dependencyObject))
 			{
-				var guiElement = d;
 				foreach (var prop in GetDependencyProperties(guiElement))
 				{
 					var binding = BindingOperations.GetBindingExpressionBase(guiElement, prop);
