@@ -251,11 +251,9 @@ namespace BulletTime.Controls
 			int b = 0;
 			for (int i = 0; i < pixels.Length; i += pixelSize)
 			{
-				{ 
-					r += pixels[i + 2 - blue];
-					g += pixels[i + 1];
-					b += pixels[i + blue];
-				}
+				r += pixels[i + 2 - blue];
+				g += pixels[i + 1];
+				b += pixels[i + blue];
 			}
 			var count = pixels.Length / pixelSize;
 			return Color.FromRgb((byte) (r/count), (byte) (g/count), (byte) (b/count));

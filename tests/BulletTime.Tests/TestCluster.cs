@@ -107,7 +107,7 @@ namespace BulletTime.Tests
 			return Task.CompletedTask;
 		}
 
-		public Task StartPreview(ICaptureDevice device, long streamId, StreamParameters streamInfoValue)
+		public Task StartPreview(ICaptureDevice device, long streamId, StreamParameters parameters)
 		{
 			Log.Add("Start " + streamId);
 			return Task.CompletedTask;
