@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -100,7 +101,9 @@ namespace BulletTime.Tests
 		{
 			_connection.Server.HalfAnsweredRequest = 10;
 
-			await Assert.ThrowsAsync<OperationCanceledException>(() => _connection.SendCommand(new SetExposure { CameraId = 4 }, null));
+			// The closing connection may still abort the request's write
+			var error = await Assert.ThrowsAnyAsync<Exception>(() => _connection.SendCommand(new SetExposure { CameraId = 4 }, null));
+			Assert.True(error is OperationCanceledException || error is IOException, error.ToString());
 		}
 
 		[Fact]
